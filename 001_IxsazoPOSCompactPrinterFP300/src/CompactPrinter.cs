@@ -5,14 +5,11 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 
-using EcrTablesWrapper = Ixsazo.ExDevice.EcrTables;
-using EcrTablesData = Ixsazo.ExDevice.EcrTables.EcrTablesData;
-using EReceipt = Ixsazo.ExDevice.EcrTables.EReceipt;
 
 using Common = Ixsazo.Common;
-using support = Ixsazo.ExDevice.support;
 using Ixsazo.ExDevice;
 using Ixsazo.GMPCommon;
+using Ixsazo.POS.HttpCompactPrinter;
 using System.Linq;
 using Newtonsoft.Json;
 

@@ -82,6 +82,18 @@ namespace Ixsazo.POS.HttpCompactPrinter
         public bool isVoided = false;
     }
 
+    /// <summary>
+    /// The sale document as POS sends it: read by Newtonsoft into public fields.
+    /// </summary>
+    public class JSONDocument
+    {
+        public List<JSONItem> FiscalItems = new List<JSONItem>();
+        public List<Adjustment> Adjustments = new List<Adjustment>();
+        public List<PaymentInfo> Payments = new List<PaymentInfo>();
+        public List<string> FooterNotes = new List<string>();
+        public EndOfReceipt EndOfReceiptInfo = new EndOfReceipt();
+    }
+
     public class EndOfReceipt
     {
         public bool CloseReceiptFlag = true;

@@ -15,9 +15,6 @@ using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace Ixsazo.POS.HttpCompactPrinter
 {
-    public delegate void OnReportLineHandler(object sender, OnReportLineEventArgs e);
-    public delegate void OnFileSendingProgressHandler(object sender, OnFileSendingProgressEventArgs e);
-
     /// <summary>
     /// The fixed Guid keeps the COM class id stable for registered clients. ClassInterfaceType.None
     /// exposes the class only through its interfaces.
@@ -293,22 +290,7 @@ namespace Ixsazo.POS.HttpCompactPrinter
         /// </summary>
         protected void LogMethodInfo(MethodBase method, List<string> methodParams)
         {
-            ParameterInfo[] parameters = method.GetParameters();
-            string metodParamList = "";
-
-            for (int i = 0; i < methodParams.Count(); i++)
-            {
-                int index = i;
-                if (parameters.Count() < methodParams.Count())
-                    index = 0;
-
-                metodParamList += string.Format("{0} = {1}", parameters[index].Name, methodParams[i]);
-
-                if (i != methodParams.Count() - 1)
-                    metodParamList += ", ";
-            }
-
-            Logger.Log(LogLevel.DEBUG, string.Format("METHOD : {0} [ {1} ]", method.Name, metodParamList));
+            Logger.LogMethodInfo(method, methodParams);
         }
 
         /// <summary>
