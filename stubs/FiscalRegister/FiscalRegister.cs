@@ -312,6 +312,8 @@ namespace FiscalRegisterStandIn
                     return Answer(0);
                 case FOOTER:
                     if (!open) return Answer(3);
+                    // Yazıcı satırı 48 karakter: daha uzun not basılamaz, işlem başarısız sayılır
+                    if (data.Any(n => Text(n).Length > 48)) return Answer(6);
                     _receipt.Notes.AddRange(data.Select(Text));
                     return Answer(0);
                 case CLOSE:
