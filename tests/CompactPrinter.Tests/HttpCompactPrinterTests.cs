@@ -25,10 +25,7 @@ namespace CompactPrinter.Tests
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "PaymentTerminal"))) dir = dir.Parent;
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            Port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            Port = FreePort();
             _process = Process.Start(new ProcessStartInfo("python3", "-u terminal.py " + Port + " " + Serial)
             {
                 WorkingDirectory = Path.Combine(dir.FullName, "stubs", "PaymentTerminal"),
@@ -38,6 +35,15 @@ namespace CompactPrinter.Tests
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             for (int i = 0; i < 50 && !Output.Contains("dinliyor"); i++) Thread.Sleep(100);
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         public string Output { get { lock (_output) return _output.ToString(); } }
@@ -109,11 +115,7 @@ namespace CompactPrinter.Tests
         [Fact]
         public void JsonConnectorReportsARefusedConnection()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var (code, body) = new JsonConnector("https://127.0.0.1:" + port, "00AA").SendRecv("getTerminalInfo", "{}");
+            var (code, body) = new JsonConnector("https://127.0.0.1:" + PaymentTerminal.FreePort(), "00AA").SendRecv("getTerminalInfo", "{}");
             Assert.Equal(-1, code);
             Assert.StartsWith("{Error: \"System.Net.WebException", body);
             Assert.Equal(100 + "{Error: \"\"}".Length, body.Length);
