@@ -69,7 +69,7 @@ namespace IxsazoBridge.Tests
         [Fact]
         public void HealthTellsTheConnection()
         {
-            Assert.Equal(false, (bool)Call("/health")["data"]["isConnected"]);
+            Assert.False((bool)Call("/health")["data"]["isConnected"]);
             Connect();
             Assert.Equal("FP12345678", (string)Call("/health")["data"]["fiscalId"]);
         }
