@@ -24,7 +24,7 @@ namespace FiscalRegisterStandIn
             LAST_DOC = 17, DAILY = 18;
         const int G_ITEM = 57201, G_TOTAL = 57203, G_REMAINING = 57204, G_INFO = 57205, G_ADJ = 57207;
         const int T_DEPT = 14675969, T_PLU = 14675970, T_QTY = 14675971, T_AMOUNT = 14675972, T_LINE = 14675984, T_PERCENT = 14675985,
-            T_TEXT = 14675992, T_FLAG = 14675999, T_FISCAL_NO = 14676032, T_CASHIER = 14676034, T_TCKN = 14676036, T_DOCTYPE = 14676037,
+            T_TEXT = 14675992, T_FLAG = 14675999, T_FISCAL_NO = 14676032, T_TCKN = 14676036, T_DOCTYPE = 14676037,
             T_PAYTYPE = 14676038, T_STOPPAGE = 14676044;
         // Durumlar
         const int IDLE = 1, SELLING = 2, SUBTOTALLED = 3, PAYING = 4, PAID = 5, SIGNIN_NEEDED = 10;
@@ -307,7 +307,6 @@ namespace FiscalRegisterStandIn
                     decimal amount = Money(Find(data, T_AMOUNT).Value);
                     if (amount == 0) return Answer(57);
                     _receipt.Payments.Add(Tuple.Create((int)Bcd(Find(data, T_PAYTYPE).Value), amount));
-                    _receipt.Undo.Clear();
                     _state = _receipt.Paid + _receipt.Stoppage >= _receipt.Total ? PAID : PAYING;
                     return Answer(0);
                 case FOOTER:
