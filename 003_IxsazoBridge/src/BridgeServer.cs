@@ -26,6 +26,11 @@ namespace IxsazoBridge
         private static string _logPath;
         private static readonly object _lock = new object();
 
+        // Tarayıcıdan gelen isteklerde kabul edilen kökenler: bu makinenin sayfaları ve
+        // POS_ALLOWED_ORIGINS'te virgülle verilenler (ör. https://pos.ornek.com)
+        private static readonly string[] _allowedOrigins = (Environment.GetEnvironmentVariable("POS_ALLOWED_ORIGINS") ?? "")
+            .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+
         public BridgeServer(int port = 5960)
         {
             _port = port;
@@ -77,8 +82,17 @@ namespace IxsazoBridge
 
         private void HandleRequest(HttpListenerContext ctx)
         {
-            var path = ctx.Request.Url.AbsolutePath.ToLower().TrimEnd('/');
+            var path = ctx.Request.Url.AbsolutePath.ToLowerInvariant().TrimEnd('/');
             var method = ctx.Request.HttpMethod;
+
+            string origin = ctx.Request.Headers["Origin"];
+            if (origin != null && !IsAllowedOrigin(origin))
+            {
+                Log($"Reddedildi [{method}] {path} — izin verilmeyen köken: {origin}");
+                ctx.Response.StatusCode = 403;
+                ctx.Response.Close();
+                return;
+            }
 
             if (method == "OPTIONS") { SendCors(ctx); return; }
 
@@ -151,7 +165,7 @@ namespace IxsazoBridge
                 var buffer = Encoding.UTF8.GetBytes(json);
                 ctx.Response.ContentType = "application/json; charset=utf-8";
                 ctx.Response.ContentLength64 = buffer.Length;
-                AddCorsHeaders(ctx.Response);
+                AddCorsHeaders(ctx);
                 ctx.Response.OutputStream.Write(buffer, 0, buffer.Length);
                 ctx.Response.OutputStream.Close();
             }
@@ -160,14 +174,29 @@ namespace IxsazoBridge
 
         private void SendCors(HttpListenerContext ctx)
         {
-            AddCorsHeaders(ctx.Response);
+            AddCorsHeaders(ctx);
             ctx.Response.StatusCode = 204;
             ctx.Response.Close();
         }
 
-        private void AddCorsHeaders(HttpListenerResponse resp)
+        private static bool IsAllowedOrigin(string origin)
         {
-            resp.Headers.Add("Access-Control-Allow-Origin", "*");
+            Uri uri;
+            if (Uri.TryCreate(origin, UriKind.Absolute, out uri) && uri.IsLoopback && (uri.Scheme == "http" || uri.Scheme == "https"))
+                return true;
+            return Array.Exists(_allowedOrigins, o => o.Trim().TrimEnd('/') == origin);
+        }
+
+        private void AddCorsHeaders(HttpListenerContext ctx)
+        {
+            var resp = ctx.Response;
+            // Yalnız izin verilen kökene (HandleRequest diğerlerini reddeder) açılır
+            string origin = ctx.Request.Headers["Origin"];
+            if (origin != null)
+            {
+                resp.Headers.Add("Access-Control-Allow-Origin", origin);
+                resp.Headers.Add("Vary", "Origin");
+            }
             resp.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             resp.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
         }

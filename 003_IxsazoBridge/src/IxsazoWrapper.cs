@@ -26,12 +26,16 @@ namespace IxsazoBridge
         private bool _isConnecting = false;
         private static string _logPath;
         private static readonly object _lock = new object();
+        private readonly object _connectLock = new object();
         const decimal RECEIPT_LIMIT = 5000.00m;
 
         public IxsazoWrapper() { }
 
         public ApiResponse Connect(ConnectRequest req)
         {
+            // The check and the flag are set under one lock, so two requests cannot both start.
+            lock (_connectLock)
+            {
             if (_isConnecting)
             {
                 Log("⚠️ Bağlantı zaten devam ediyor, bekleniyor...");
@@ -42,6 +46,7 @@ namespace IxsazoBridge
                 if (_isConnecting) return Fail("Bağlantı zaman aşımı — başka bir bağlantı devam ediyor", 0);
             }
             _isConnecting = true;
+            }
             try
             {
             var sw = Stopwatch.StartNew();
@@ -52,7 +57,7 @@ namespace IxsazoBridge
             Environment.CurrentDirectory = dir;
             Log("Çalışma dizini: " + dir);
 
-            string type = (req.connectionType ?? "tcp").ToLower();
+            string type = (req.connectionType ?? "tcp").ToLowerInvariant();
             // When no fiscal id is sent, a fixed default is used. It also ends up in TerminalNo,
             // padded to 8 characters.
             _fiscalId = req.fiscalId ?? "FP12345678";
@@ -60,9 +65,10 @@ namespace IxsazoBridge
             // Önceki bağlantı varsa kapat
             if (_isConnected && _printer != null)
             {
-                // Only a TCP request to the same ip and port counts as already connected. Any
-                // serial request, or a different endpoint, drops the old link and reconnects.
-                if (type == "tcp" && _connIp == req.ip && _connPort == req.port)
+                // Only a TCP request to the same ip and port (4444 when none is sent) counts as
+                // already connected. Any serial request, or a different endpoint, drops the old link
+                // and reconnects.
+                if (type == "tcp" && _connIp == req.ip && _connPort == (req.port > 0 ? req.port : 4444))
                 {
                     Log("Zaten bağlı, atlanıyor");
                     return Ok(new { message = "Zaten bağlı", fiscalId = _fiscalId });
@@ -75,6 +81,7 @@ namespace IxsazoBridge
             {
                 int baud = req.baudrate > 0 ? req.baudrate : 115200;
                 _conn = new SerialConnection(req.comPort, baud);
+                _connIp = ""; _connPort = 0;
                 Log($"Seri bağlantı: {req.comPort} @ {baud}");
             }
             else
@@ -82,7 +89,7 @@ namespace IxsazoBridge
                 int port = req.port > 0 ? req.port : 4444;
                 _conn = new TCPConnection(req.ip, port);
                 // The endpoint is remembered so that EnsureConnected can rebuild a TCP link after
-                // a drop. Serial connections leave these fields unchanged.
+                // a drop. Serial connections clear it.
                 _connIp = req.ip; _connPort = port;
                 Log($"TCP bağlantı: {req.ip}:{port}");
             }
@@ -184,7 +191,13 @@ namespace IxsazoBridge
                 _isConnected = false;
                 return Fail("Bağlantı hatası: " + ex.Message, 0);
             }
-            finally { _isConnecting = false; }
+            finally
+            {
+                // A link opened for a Connect that failed is closed, so the next Connect does not
+                // leave it behind.
+                if (!_isConnected && _conn != null) try { _conn.Close(); } catch { }
+                _isConnecting = false;
+            }
         }
 
         /// <summary>
@@ -288,12 +301,13 @@ namespace IxsazoBridge
                         Adj = null
                     };
 
-                    if (adj != null && adj.amount != 0)
+                    if (adj != null && (adj.amount != 0 || adj.percentage != 0))
                     {
                         fi.Adj = new IxsazoAdjustment
                         {
                             Type = adj.type,
-                            Amount = Math.Abs(adj.amount),
+                            // A percentage-only adjustment gets its amount from the line total.
+                            Amount = adj.amount != 0 ? Math.Abs(adj.amount) : price * qty * adj.percentage / 100,
                             percentage = (int)adj.percentage
                         };
                     }
@@ -660,9 +674,10 @@ namespace IxsazoBridge
         {
             try
             {
-                var s = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard");
-                foreach (System.Management.ManagementObject wmi in s.Get())
-                    return (string)wmi["SerialNumber"];
+                using (var s = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard"))
+                using (var boards = s.Get())
+                    foreach (System.Management.ManagementObject wmi in boards)
+                        return (string)wmi["SerialNumber"];
             }
             catch { }
             return "DEFAULT123";

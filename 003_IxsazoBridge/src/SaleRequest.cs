@@ -232,9 +232,9 @@ namespace IxsazoBridge
             if (this.Type != 0) return this.Type;
             string t = !string.IsNullOrEmpty(this.paymentType) ? this.paymentType : this.odemeTipi;
             if (!string.IsNullOrEmpty(t)) {
-                // Matching ignores case and surrounding spaces, using the current culture for
-                // lower-casing.
-                t = t.ToLower().Trim();
+                // Matching ignores case and surrounding spaces; lower-casing is culture-invariant,
+                // so a capital I stays i under Turkish culture.
+                t = t.ToLowerInvariant().Trim();
                 if (t == "nakit" || t == "cash" || t == "nakitv2") return 0;
                 if (t == "kredi" || t == "kredi_karti" || t == "credit" || t == "eft") return 1;
                 if (t == "cek" || t == "check") return 2;

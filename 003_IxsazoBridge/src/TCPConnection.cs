@@ -39,8 +39,8 @@ namespace IxsazoBridge
 
         public void Close()
         {
-            // A socket that was never connected, or was already dropped, is left unclosed.
-            if (IsOpen)
+            // A socket that was never connected, or was already dropped, is closed too.
+            if (_client != null)
             {
                 try { _client.Shutdown(SocketShutdown.Both); } catch { }
                 try { _client.Close(); } catch { }

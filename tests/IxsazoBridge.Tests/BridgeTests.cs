@@ -86,6 +86,24 @@ namespace IxsazoBridge.Tests
         }
 
         [Fact]
+        public void FailedConnectClosesItsLink()
+        {
+            // Hiç cevap vermeyen bir karşı taraf: eşleşme bağlantı kopunca biter, köprü kendi ucunu kapatmalı
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            var connect = Http.PostAsync(_url + "/connect", new StringContent("{\"ip\":\"127.0.0.1\",\"port\":" + ((IPEndPoint)peer.LocalEndpoint).Port + "}"));
+            using (var socket = peer.AcceptSocket())
+            {
+                socket.Shutdown(SocketShutdown.Send);
+                Assert.False((bool)JObject.Parse(connect.Result.Content.ReadAsStringAsync().Result)["success"]);
+                socket.ReceiveTimeout = 3000;
+                var buffer = new byte[1024];
+                while (socket.Receive(buffer) > 0) { }
+            }
+            peer.Stop();
+        }
+
+        [Fact]
         public void ConnectNeedsTheCertificatesFolder()
         {
             string dir = Path.Combine(Path.GetDirectoryName(typeof(BridgeServer).Assembly.Location), "Certificates");
@@ -119,6 +137,14 @@ namespace IxsazoBridge.Tests
             Assert.Equal(81m, (decimal)receipts["ValidAmount"]);
             Assert.Equal(new[] { 20, 10 }, receipts["VatGroupSales"].Select(v => (int)v["VatRate"]));
             Assert.Equal("81.00", (string)Call("/last-receipt")["data"]["info"][3]);
+        }
+
+        [Fact]
+        public void PercentOnlyItemDiscountIsApplied()
+        {
+            Sale(@"{""items"":[{""name"":""A"",""price"":100,""adj"":{""type"":3,""percentage"":10}}],""payments"":[{""type"":0,""amount"":90}]}");
+            Assert.Equal(90m, (decimal)Summary(0)["ValidAmount"]);
+            Assert.Equal(90m, (decimal)Summary(0)["Cash"]);
         }
 
         [Fact]
@@ -203,9 +229,21 @@ namespace IxsazoBridge.Tests
         public void UnknownPathAndPreflight()
         {
             Assert.Equal("Bilinmeyen endpoint: /nope", (string)Call("/nope")["error"]);
-            var resp = Http.SendAsync(new HttpRequestMessage(HttpMethod.Options, _url + "/sale")).Result;
+            var preflight = new HttpRequestMessage(HttpMethod.Options, _url + "/sale");
+            preflight.Headers.Add("Origin", "http://localhost:8080");
+            var resp = Http.SendAsync(preflight).Result;
             Assert.Equal(HttpStatusCode.NoContent, resp.StatusCode);
-            Assert.Equal("*", resp.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal("http://localhost:8080", resp.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        }
+
+        [Fact]
+        public void ForeignPagesAreRefused()
+        {
+            Sale(@"{""items"":[{""name"":""A"",""price"":10}]}");
+            var z = new HttpRequestMessage(HttpMethod.Post, _url + "/z-report") { Content = new StringContent("") };
+            z.Headers.Add("Origin", "http://baska-site.example");
+            Assert.Equal(HttpStatusCode.Forbidden, Http.SendAsync(z).Result.StatusCode);
+            Assert.Equal(1, (int)Summary(0)["ValidCount"]);
         }
 
         [Fact]
@@ -224,6 +262,10 @@ namespace IxsazoBridge.Tests
             Assert.Equal(10m, adj.amount);
             Assert.Equal(7m, new SaleItem { Price = 50, indirimTutar = 7, discountPercent = 10 }.GetAdj().amount);
             Assert.Equal(1, new SalePayment { paymentType = " Kredi_Karti " }.GetPayType());
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try { Assert.Equal(1, new SalePayment { paymentType = "KREDI" }.GetPayType()); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal(5, new SalePayment { odemeTipi = "yemek_karti" }.GetPayType());
             Assert.Equal(0, new SalePayment { paymentType = "bilinmeyen" }.GetPayType());
             Assert.Equal(3, new SalePayment { Type = 3, paymentType = "nakit" }.GetPayType());
