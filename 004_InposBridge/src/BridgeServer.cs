@@ -16,6 +16,11 @@ namespace InposBridge
         private DateTime _startTime;
         private bool _running = false;
 
+        // Tarayıcıdan gelen isteklerde kabul edilen kökenler: bu makinenin sayfaları ve
+        // POS_ALLOWED_ORIGINS'te virgülle verilenler (ör. https://pos.ornek.com)
+        private static readonly string[] _allowedOrigins = (Environment.GetEnvironmentVariable("POS_ALLOWED_ORIGINS") ?? "")
+            .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+
         public BridgeServer(int port = 5959)
         {
             _port = port;
@@ -84,8 +89,20 @@ namespace InposBridge
             var request = context.Request;
             var response = context.Response;
 
-            // CORS
-            response.Headers.Add("Access-Control-Allow-Origin", "*");
+            // CORS: yalnız izin verilen kökenlere; başka sitelerin sayfalarından gelen istekler reddedilir
+            string origin = request.Headers["Origin"];
+            if (origin != null && !IsAllowedOrigin(origin))
+            {
+                Log("Reddedildi: " + request.HttpMethod + " " + request.Url.AbsolutePath + " — izin verilmeyen köken: " + origin);
+                response.StatusCode = 403;
+                response.Close();
+                return;
+            }
+            if (origin != null)
+            {
+                response.Headers.Add("Access-Control-Allow-Origin", origin);
+                response.Headers.Add("Vary", "Origin");
+            }
             response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             response.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
 
@@ -97,7 +114,7 @@ namespace InposBridge
                 return;
             }
 
-            string path = request.Url.AbsolutePath.ToLower().TrimEnd('/');
+            string path = request.Url.AbsolutePath.ToLowerInvariant().TrimEnd('/');
             string method = request.HttpMethod.ToUpper();
 
             Log(method + " " + path);
@@ -266,6 +283,14 @@ namespace InposBridge
 
         // ========== HELPERS ==========
 
+        private static bool IsAllowedOrigin(string origin)
+        {
+            Uri uri;
+            if (Uri.TryCreate(origin, UriKind.Absolute, out uri) && uri.IsLoopback && (uri.Scheme == "http" || uri.Scheme == "https"))
+                return true;
+            return Array.Exists(_allowedOrigins, o => o.Trim().TrimEnd('/') == origin);
+        }
+
         private string ReadBody(HttpListenerRequest request)
         {
             if (!request.HasEntityBody) return null;
@@ -285,13 +310,14 @@ namespace InposBridge
 
                 response.ContentType = "application/json; charset=utf-8";
                 response.ContentLength64 = buffer.Length;
-                response.StatusCode = result.success ? 200 : (result.errorCode == 404 ? 404 : 400);
+                response.StatusCode = result.success ? 200 : (result.errorCode == 404 || result.errorCode == 500 ? result.errorCode : 400);
                 response.OutputStream.Write(buffer, 0, buffer.Length);
                 response.OutputStream.Close();
             }
             catch (Exception ex)
             {
                 Log("Yanıt gönderme hatası: " + ex.Message);
+                try { response.Abort(); } catch { }
             }
         }
 

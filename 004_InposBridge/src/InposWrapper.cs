@@ -386,7 +386,7 @@ namespace InposBridge
         {
             lock (_lock)
             {
-                string sn = serialNo.ToUpper();
+                string sn = serialNo.ToUpperInvariant();
 
                 if (_isConnected && _serialNo == sn)
                 {
@@ -844,6 +844,11 @@ namespace InposBridge
                             bool saleEnd;
                             bool isPaymentOk = CheckPayment(sw, ref rEnd, out saleEnd);
                             Log($"[{sw.ElapsedMilliseconds}ms] CheckPayment: PaymentOk={isPaymentOk} SaleEnd={saleEnd}");
+                            if (!isPaymentOk)
+                            {
+                                UnblockKeys();
+                                return new ApiResponse { success = false, error = $"Ödeme doğrulanamadı: {payItem.type}" };
+                            }
 
                             if (saleEnd) break; // Satis tamamlandi
                         }
@@ -1055,7 +1060,7 @@ namespace InposBridge
         private Unit ParseUnit(string unit)
         {
             if (string.IsNullOrEmpty(unit)) return Unit.ADET;
-            switch (unit.ToLower())
+            switch (unit.ToLowerInvariant())
             {
                 case "adet": return Unit.ADET;
                 case "kg":
@@ -1084,7 +1089,7 @@ namespace InposBridge
         private PaymentType ParsePaymentType(string type)
         {
             if (string.IsNullOrEmpty(type)) return PaymentType.CASH;
-            switch (type.ToLower())
+            switch (type.ToLowerInvariant())
             {
                 case "nakit": case "cash": case "cashpayment": return PaymentType.CASH;
                 case "kredi_karti": case "credit_card": case "creditcardpayment": return PaymentType.CREDIT_CARD;
@@ -1102,7 +1107,7 @@ namespace InposBridge
         private Acquirer ParseAcquirer(string name)
         {
             if (string.IsNullOrEmpty(name)) return Acquirer.Sodexo; // Varsayılan: Sodexo
-            switch (name.ToLower())
+            switch (name.ToLowerInvariant())
             {
                 case "metropolcard": case "metropol": return Acquirer.METROPOLCARD;
                 case "multinet": return Acquirer.MULTINET;
@@ -1122,7 +1127,7 @@ namespace InposBridge
         private InvoiceType ParseInvoiceType(string type)
         {
             if (string.IsNullOrEmpty(type)) return InvoiceType.EARCHIVEINVOICE;
-            switch (type.ToLower())
+            switch (type.ToLowerInvariant())
             {
                 case "fatura": case "invoice": return InvoiceType.INVOICE;
                 case "efatura": case "e-fatura": case "einvoice": return InvoiceType.EINVOICE;

@@ -121,6 +121,13 @@ namespace InposBridge.Tests
             Assert.Equal(50m, Convert.ToDecimal(d["cashAmount"]));
             Assert.Equal(100m, Convert.ToDecimal(d["creditCardAmount"]));
             Assert.Equal(20m, Convert.ToDecimal(d["mealCardAmount"]));
+
+            // Türkçe kültürde büyük harfli tip adları (I -> ı olmamalı)
+            var culture = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try { d = Data(Sale("{\"name\":\"A\",\"unitPrice\":10,\"quantity\":1,\"section\":2}", "{\"type\":\"KREDI_KARTI\",\"amount\":10}")); }
+            finally { System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture; }
+            Assert.Equal(10m, Convert.ToDecimal(d["creditCardAmount"]));
         }
 
         [Fact]
@@ -181,6 +188,19 @@ namespace InposBridge.Tests
         public void UnknownPathIs404()
         {
             Assert.Equal(404, Call("/nope")["errorCode"]);
+        }
+
+        [Fact]
+        public void ForeignPagesAreRefused()
+        {
+            Connected();
+            var z = new HttpRequestMessage(HttpMethod.Post, _url + "/z-report") { Content = new StringContent("") };
+            z.Headers.Add("Origin", "http://baska-site.example");
+            Assert.Equal(HttpStatusCode.Forbidden, Http.SendAsync(z).Result.StatusCode);
+            var preflight = new HttpRequestMessage(HttpMethod.Options, _url + "/sale");
+            preflight.Headers.Add("Origin", "http://localhost:8080");
+            var resp = Http.SendAsync(preflight).Result;
+            Assert.Equal("http://localhost:8080", string.Join(",", resp.Headers.GetValues("Access-Control-Allow-Origin")));
         }
     }
 }
