@@ -33,7 +33,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
 
             FPUResponse fpuResponse = null;
 
-            foreach (JSONItem item in itemList) 
+            foreach (JSONItem item in itemList ?? new List<JSONItem>()) 
             {
                 bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_57201));
                 Private_Length = bytes.Count;
@@ -208,8 +208,13 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                 }
             }
 
-            // fpuResponse is still null if itemList was empty, because no send happened. In that
-            // case this line throws a NullReferenceException.
+            // fpuResponse is still null if itemList was empty, because no send happened. That is
+            // returned as an invalid parameter (5).
+            if (fpuResponse == null)
+            {
+                r.Add(SFResponseLabel.ERROR_CODE, 5);
+                return r.GetString();
+            }
             r.Add(SFResponseLabel.ERROR_CODE, fpuResponse.ErrorCode);
             r.Add(SFResponseLabel.STATUS, fpuResponse.FPUState);
             if (fpuResponse.ErrorCode == 0)
@@ -478,10 +483,6 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             bytes.AddRange(MessageBuilder.AddLength(b.Length));
             bytes.AddRange(b);
 
-            // This length prefix covers only the id and quantity. The name tag that follows sits
-            // outside the group.
-            bytes.InsertRange(Private_Length, MessageBuilder.AddLength(bytes.Count - Private_Length)); // "group private header" length
-
             if(!string.IsNullOrEmpty(deptName))
             {
                 bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
@@ -490,6 +491,10 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                 // It must match the device's record byte for byte.
                 bytes.AddRange(MessageBuilder.DefaultEncoding.GetBytes(deptName));
             }
+
+            // The length prefix is inserted after the optional name, so the name is part of the
+            // group.
+            bytes.InsertRange(Private_Length, MessageBuilder.AddLength(bytes.Count - Private_Length)); // "group private header" length
 
             return SendVoidCommand(bytes);
         }

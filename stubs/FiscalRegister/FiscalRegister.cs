@@ -295,7 +295,7 @@ namespace FiscalRegisterStandIn
                     return Totals();
                 case VOID:
                     if (!editable) return Answer(3);
-                    return VoidLine(data[0].Fields, Text(Find(data, T_TEXT))) ? Totals() : Answer(54);
+                    return VoidLine(data[0].Fields, Text(Find(data[0].Fields, T_TEXT))) ? Totals() : Answer(54);
                 case SUBTOTAL:
                     if (!open || _state == PAID) return Answer(3);
                     var stoppage = Find(data, T_STOPPAGE);

@@ -144,6 +144,7 @@ namespace CompactPrinter.Tests
         public void JsonDocumentStopsAtTheFirstErrorAndUnderpaymentKeepsTheReceiptOpen()
         {
             OpenReceipt();
+            Assert.StartsWith("5|", _printer.PrintJSONDocumentDeptOnly(@"{""FiscalItems"":[],""Payments"":[{""PaidTotal"":5}]}"));
             Assert.StartsWith("72|", _printer.PrintJSONDocumentDeptOnly(@"{""FiscalItems"":[{""Quantity"":1,""Price"":5,""DeptId"":8}],""Payments"":[{""PaidTotal"":5}]}"));
             Assert.Equal("0|4", _printer.PrintJSONDocumentDeptOnly(Document.Replace("{0}", "90")));
             Assert.StartsWith("3|4", _printer.CloseReceipt(false));
