@@ -150,7 +150,12 @@ namespace Ixsazo.POS.HttpCompactPrinter
 
                         (int sendHttpResponse, string sendRecv) = connector.SendRecv("sendDocument", bodyStr);
 
-                        return (true, terminalResponse + "\n" + initRecv);
+                        Ixsazo.POS.HttpCompactPrinter.data.SendDocumentResponse sendDocumentResponse = JsonSerializer.Deserialize<Ixsazo.POS.HttpCompactPrinter.data.SendDocumentResponse>(sendRecv);
+
+                        if (sendHttpResponse == 200 && sendDocumentResponse.responseCode == "0")
+                            return (true, terminalResponse + "\n" + initRecv);
+
+                        return (false, "sendDocument: " + sendRecv);
                     }
 
                     return (false, "initHttpResponse: " + initRecv);
@@ -203,7 +208,8 @@ namespace Ixsazo.POS.HttpCompactPrinter
                     }
 
                     // Every item is sent as a DEPARTMENT item with VAT id 2 at rate 0.
-                    // afterAdjAmount is the price scaled by 1000, so 12.50 becomes 12500.
+                    // afterAdjAmount is the price scaled by 1000, so 12.50 becomes 12500; quantity is
+                    // scaled the same way and saleAmount is the scaled line total.
                     return new Ixsazo.POS.HttpCompactPrinter.data.CartItem
                     {
                         adjustments = itemAdjustments,
@@ -212,12 +218,12 @@ namespace Ixsazo.POS.HttpCompactPrinter
                         correctable = true,
                         description = item.Name,
                         id = item.Id,
-                        quantity = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = (decimal)((int)item.Quantity * 1000) },
-                        saleAmount = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = (decimal)((int)item.Price * 1000) },
+                        quantity = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = item.Quantity * 1000 },
+                        saleAmount = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = item.Price * item.Quantity * 1000 },
                         stoppageRate = 2,
                         taxAccommodation = new Ixsazo.POS.HttpCompactPrinter.data.TaxAccommodation { id = 0, rate = 0, taxType = "VAT" },
                         type = "DEPARTMENT",
-                        unitPrice = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = (decimal)(int)item.Price },
+                        unitPrice = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = item.Price },
                         unitType = "AD",
                         vatData = new Ixsazo.POS.HttpCompactPrinter.data.VatData { id = 2, rate = 0, taxType = "VAT" },
                         vatWithholdingCode = 0,

@@ -67,7 +67,7 @@ namespace Ixsazo.POS.HttpCompactPrinter
                     streamWriter.Close();
                 }
                 // A non-success status makes GetResponse throw, so such responses arrive through
-                // the catch block rather than here.
+                // the catch block, which returns their status and body.
                 var httpResponse = (HttpWebResponse)myReq.GetResponse();
                 using (var sr = new StreamReader(httpResponse.GetResponseStream()))
                 {
@@ -77,6 +77,17 @@ namespace Ixsazo.POS.HttpCompactPrinter
                 Console.WriteLine("Response:");
                 Console.Write(responce + "\n");
                 return ((int)httpResponse.StatusCode, responce);
+            }
+            catch (WebException ex) when (ex.Response is HttpWebResponse)
+            {
+                // The terminal answered with an error status: its code and body are returned, and
+                // the response is closed.
+                using (var errorResponse = (HttpWebResponse)ex.Response)
+                using (var sr = new StreamReader(errorResponse.GetResponseStream()))
+                {
+                    responce = sr.ReadToEnd();
+                    return ((int)errorResponse.StatusCode, responce);
+                }
             }
             catch (Exception ex)
             {
@@ -88,9 +99,8 @@ namespace Ixsazo.POS.HttpCompactPrinter
                 {
                     nex = nex.Substring(0, 100);
                 }
-                // The error text is inserted without escaping, so quotes or newlines in it can
-                // make this body invalid JSON.
-                responce = "{" + string.Format("Error: \"{0}\"", nex) + "}";
+                // The error text is serialized, so quotes or newlines in it keep the body valid JSON.
+                responce = JsonConvert.SerializeObject(new { Error = nex });
                 // A code of -1 marks a local failure, as opposed to an HTTP status returned by the
                 // terminal.
                 return (-1, responce);

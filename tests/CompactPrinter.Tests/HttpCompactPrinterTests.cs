@@ -90,11 +90,11 @@ namespace CompactPrinter.Tests
             Assert.Equal((false, "Bağlantıyı Servis Menüsünden gerçekleştirebilirsiniz"), _printer.Connect(_terminal.Info(), "getTerminalInfo", "{}"));
             var (ok, message) = _printer.Connect(_terminal.Info(), "yok", "{}");
             Assert.False(ok);
-            Assert.Contains("404", message);
+            Assert.Equal("Bilinmeyen uç: yok", (string)Newtonsoft.Json.Linq.JObject.Parse(message)["responseDescription"]);
         }
 
         [Fact]
-        public void ConvertToSaleTransactionScalesCastsAndNegates()
+        public void ConvertToSaleTransactionScalesAndNegates()
         {
             var doc = JsonConvert.DeserializeObject<JSONDocument>(Document);
             var sale = _printer.ConvertToSaleTransaction(doc, "S-1");
@@ -103,9 +103,9 @@ namespace CompactPrinter.Tests
             Assert.Equal(-5m, sale.adjustments.amount.value);
             var tea = sale.shoppingCart[0];
             Assert.Equal(12500m, tea.afterAdjAmount.value);
-            Assert.Equal(12000m, tea.saleAmount.value);
-            Assert.Equal(12m, tea.unitPrice.value);
-            Assert.Equal(2000m, tea.quantity.value);
+            Assert.Equal(31250m, tea.saleAmount.value);
+            Assert.Equal(12.5m, tea.unitPrice.value);
+            Assert.Equal(2500m, tea.quantity.value);
             Assert.Equal(1m, tea.adjustments.Single().amount.value);
             Assert.Equal(4, tea.adjustments.Single().percentage);
             Assert.Empty(sale.shoppingCart[1].adjustments);
@@ -113,12 +113,16 @@ namespace CompactPrinter.Tests
         }
 
         [Fact]
-        public void JsonConnectorReportsARefusedConnection()
+        public void JsonConnectorReportsTerminalErrorsAndARefusedConnection()
         {
+            var (status, answer) = new JsonConnector("https://127.0.0.1:" + _terminal.Port, "00AA").SendRecv("yok", "{}");
+            Assert.Equal(404, status);
+            Assert.Equal("404", (string)Newtonsoft.Json.Linq.JObject.Parse(answer)["responseCode"]);
             var (code, body) = new JsonConnector("https://127.0.0.1:" + PaymentTerminal.FreePort(), "00AA").SendRecv("getTerminalInfo", "{}");
             Assert.Equal(-1, code);
-            Assert.StartsWith("{Error: \"System.Net.WebException", body);
-            Assert.Equal(100 + "{Error: \"\"}".Length, body.Length);
+            string error = (string)Newtonsoft.Json.Linq.JObject.Parse(body)["Error"];
+            Assert.StartsWith("System.Net.WebException", error);
+            Assert.Equal(100, error.Length);
         }
     }
 }
