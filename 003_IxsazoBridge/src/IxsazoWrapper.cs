@@ -333,7 +333,8 @@ namespace IxsazoBridge
                         var adj = new IxsazoAdjustment
                         {
                             Type = a.type,
-                            Amount = Math.Abs(a.amount),
+                            // A percentage-only adjustment gets its amount from the running item total.
+                            Amount = a.amount != 0 ? Math.Abs(a.amount) : itemTotal * a.percentage / 100,
                             percentage = (int)a.percentage
                         };
                         doc.Adjustments.Add(adj);

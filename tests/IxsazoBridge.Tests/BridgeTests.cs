@@ -140,11 +140,13 @@ namespace IxsazoBridge.Tests
         }
 
         [Fact]
-        public void PercentOnlyItemDiscountIsApplied()
+        public void PercentOnlyDiscountsAreApplied()
         {
             Sale(@"{""items"":[{""name"":""A"",""price"":100,""adj"":{""type"":3,""percentage"":10}}],""payments"":[{""type"":0,""amount"":90}]}");
             Assert.Equal(90m, (decimal)Summary(0)["ValidAmount"]);
             Assert.Equal(90m, (decimal)Summary(0)["Cash"]);
+            Call("/sale", @"{""items"":[{""name"":""B"",""price"":100}],""adjustments"":[{""type"":3,""percentage"":10}],""payments"":[{""type"":1,""amount"":90}]}");
+            Assert.Equal(90m, (decimal)Summary(0)["Credit"]);
         }
 
         [Fact]
