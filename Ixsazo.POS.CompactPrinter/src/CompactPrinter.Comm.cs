@@ -50,9 +50,9 @@ namespace Ixsazo.POS.CompactPrinter.FP300
 
             SetCommObject(comm);
             List<byte> bytes = new List<byte>();
-            AddText(bytes, Tags.TAG_14676032, FiscalRegisterNo);
+            AddText(bytes, Tags.TAG_FISCAL_NO, FiscalRegisterNo);
             foreach (string line in new[] { info.TerminalNo, info.Brand, info.Model, info.SerialNum, info.IP + ":" + info.Port, info.Version })
-                AddText(bytes, Tags.TAG_14675992, line);
+                AddText(bytes, Tags.TAG_TEXT, line);
 
             FPUResponse fpuResponse = Send(new FPURequest(Command.PAIRING, bytes.ToArray()));
             if (fpuResponse.ErrorCode != 0)
@@ -70,7 +70,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
         public string SendTimeOutInformation(string timeout)
         {
             List<byte> bytes = new List<byte>();
-            AddText(bytes, Tags.TAG_14675992, timeout);
+            AddText(bytes, Tags.TAG_TEXT, timeout);
             return Exchange(Command.TIMEOUT_INFO, bytes);
         }
 
@@ -79,8 +79,8 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             LogMethodInfo(MethodInfo.GetCurrentMethod(), new List<string>() { cashierNo.ToString() });
 
             List<byte> bytes = new List<byte>();
-            AddField(bytes, Tags.TAG_14676034, MessageBuilder.ConvertIntToBCD(cashierNo, 1));
-            AddText(bytes, Tags.TAG_14675992, password);
+            AddField(bytes, Tags.TAG_CASHIER_NO, MessageBuilder.ConvertIntToBCD(cashierNo, 1));
+            AddText(bytes, Tags.TAG_TEXT, password);
             return Exchange(Command.SIGNIN_CASHIER, bytes);
         }
 
@@ -103,9 +103,9 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             LogMethodInfo(MethodInfo.GetCurrentMethod(), new List<string>() { tcknVkn, amount.ToString(), docType.ToString() });
 
             List<byte> bytes = new List<byte>();
-            AddField(bytes, Tags.TAG_14676037, MessageBuilder.ConvertIntToBCD(docType, 1));
-            AddText(bytes, Tags.TAG_14676036, tcknVkn);
-            AddField(bytes, Tags.TAG_14675972, MessageBuilder.ConvertDecimalToBCD(TruncateDigitsAfterComma(amount, 2), 3));
+            AddField(bytes, Tags.TAG_DOCUMENT_TYPE, MessageBuilder.ConvertIntToBCD(docType, 1));
+            AddText(bytes, Tags.TAG_TCKN_VKN, tcknVkn);
+            AddField(bytes, Tags.TAG_AMOUNT, MessageBuilder.ConvertDecimalToBCD(TruncateDigitsAfterComma(amount, 2), 3));
             return Exchange(Command.DOCUMENT_HEADER, bytes);
         }
 
@@ -130,11 +130,11 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             {
                 if (Failed(result)) return result;
                 List<byte> bytes = new List<byte>();
-                AddField(bytes, Tags.TAG_14676038, MessageBuilder.ConvertIntToBCD((int)payment.Type, 1));
-                AddField(bytes, Tags.TAG_14676039, MessageBuilder.ConvertIntToBCD(payment.Index, 1));
-                AddField(bytes, Tags.TAG_14675972, MessageBuilder.ConvertDecimalToBCD(TruncateDigitsAfterComma(payment.PaidTotal, 2), 3));
+                AddField(bytes, Tags.TAG_PAYMENT_TYPE, MessageBuilder.ConvertIntToBCD((int)payment.Type, 1));
+                AddField(bytes, Tags.TAG_PAYMENT_INDEX, MessageBuilder.ConvertIntToBCD(payment.Index, 1));
+                AddField(bytes, Tags.TAG_AMOUNT, MessageBuilder.ConvertDecimalToBCD(TruncateDigitsAfterComma(payment.PaidTotal, 2), 3));
                 if (!string.IsNullOrEmpty(payment.CreditDescription))
-                    AddText(bytes, Tags.TAG_14675992, payment.CreditDescription);
+                    AddText(bytes, Tags.TAG_TEXT, payment.CreditDescription);
                 result = Exchange(Command.PAYMENT, bytes);
             }
 
@@ -142,7 +142,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             {
                 List<byte> bytes = new List<byte>();
                 foreach (string note in jsonDoc.FooterNotes)
-                    AddText(bytes, Tags.TAG_14675992, Utils.FixTurkishUpperCase(note));
+                    AddText(bytes, Tags.TAG_TEXT, Utils.FixTurkishUpperCase(note));
                 result = Exchange(Command.FOOTER_NOTES, bytes);
             }
             return result;
@@ -241,7 +241,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
         private static List<byte> Flag(int value)
         {
             List<byte> bytes = new List<byte>();
-            AddField(bytes, Tags.TAG_14675999, MessageBuilder.ConvertIntToBCD(value, 1));
+            AddField(bytes, Tags.TAG_FLAG, MessageBuilder.ConvertIntToBCD(value, 1));
             return bytes;
         }
 
@@ -258,11 +258,11 @@ namespace Ixsazo.POS.CompactPrinter.FP300
         }
 
         /// <summary>
-        /// Cevabın bilgi satırları (GROUP_57205 içindeki metinler), geldiği sırayla.
+        /// Cevabın bilgi satırları (GROUP_INFO içindeki metinler), geldiği sırayla.
         /// </summary>
         private static List<string> Params(FPUResponse fpuResponse)
         {
-            GMPGroup info = GMPMessage.Parse(fpuResponse.Data).FindGroup((int)Tags.GROUP_57205);
+            GMPGroup info = GMPMessage.Parse(fpuResponse.Data).FindGroup((int)Tags.GROUP_INFO);
             return info == null ? new List<string>() : info.Fields.Select(f => f.Text).ToList();
         }
 

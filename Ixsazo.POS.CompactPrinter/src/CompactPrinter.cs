@@ -35,14 +35,14 @@ namespace Ixsazo.POS.CompactPrinter.FP300
 
             foreach (JSONItem item in itemList ?? new List<JSONItem>()) 
             {
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_57201));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_ITEM));
                 Private_Length = bytes.Count;
 
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675969));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_DEPT_ID));
                 bytes.AddRange(MessageBuilder.AddLength(1));
                 bytes.AddRange(MessageBuilder.ConvertIntToBCD(item.DeptId, 1));
 
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675971));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_QUANTITY));
                 b = MessageBuilder.ConvertDecimalToBCD(item.Quantity, 3);
                 bytes.AddRange(MessageBuilder.AddLength(b.Length));
                 bytes.AddRange(b);
@@ -50,7 +50,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                 // The price is truncated to two decimals before BCD encoding, and the truncated
                 // value is written back into the caller's item. For example, 12.349 becomes 12.34.
                 item.Price = TruncateDigitsAfterComma(item.Price, 2);
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675972));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_AMOUNT));
                 b = MessageBuilder.ConvertDecimalToBCD(item.Price, 3);
                 bytes.AddRange(MessageBuilder.AddLength(b.Length));
                 bytes.AddRange(b);
@@ -58,7 +58,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                 // add name
                 if (!string.IsNullOrEmpty(item.Name))
                 {
-                    bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
+                    bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_TEXT));
                     // The length is the character count of the name, while the bytes written are
                     // from DefaultEncoding. The two agree only when every character encodes to a
                     // single byte.
@@ -68,13 +68,13 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                     // without a name are dropped.
                     if (!string.IsNullOrEmpty(item.NoteLine1))
                     {
-                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
+                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_TEXT));
                         bytes.AddRange(MessageBuilder.AddLength(item.NoteLine1.Length));
                         bytes.AddRange(MessageBuilder.DefaultEncoding.GetBytes(Common.Utils.FixTurkishUpperCase(item.NoteLine1)));
                     }
                     if (!string.IsNullOrEmpty(item.NoteLine2))
                     {
-                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
+                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_TEXT));
                         bytes.AddRange(MessageBuilder.AddLength(item.NoteLine2.Length));
                         bytes.AddRange(MessageBuilder.DefaultEncoding.GetBytes(Common.Utils.FixTurkishUpperCase(item.NoteLine2)));
                     }
@@ -84,7 +84,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                 // one BCD byte.
                 if (item.Status != -1)
                 {
-                    bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675999));
+                    bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_FLAG));
                     bytes.AddRange(MessageBuilder.AddLength(1));
                     bytes.AddRange(MessageBuilder.ConvertIntToBCD(item.Status, 1));
                 }
@@ -98,14 +98,14 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                 // gets its own length prefix, computed from a fresh offset.
                 if (item.Adj != null)
                 {
-                    bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_57207));
+                    bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_ADJUSTMENT));
                     Private_Length = bytes.Count;
 
                     // Percentage adjustments send the percent as two BCD bytes, and the Amount is
                     // ignored. Other types send the Amount as a three-decimal BCD value.
                     if (item.Adj.Type == AdjustmentType.PercentDiscount || item.Adj.Type == AdjustmentType.PercentFee)
                     {
-                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675985));
+                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_PERCENTAGE));
                         bytes.AddRange(MessageBuilder.AddLength(2));
                         // Convert.ToInt32 rounds a fractional percentage to the nearest whole
                         // number, with ties going to even. For example, 12.5 becomes 12.
@@ -114,7 +114,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                     else
                     {
                         item.Adj.Amount = TruncateDigitsAfterComma(item.Adj.Amount, 2);
-                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675972));
+                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_AMOUNT));
                         b = MessageBuilder.ConvertDecimalToBCD(item.Adj.Amount, 3);
                         bytes.AddRange(MessageBuilder.AddLength(b.Length));
                         bytes.AddRange(b);
@@ -124,20 +124,20 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                     // omit this tag, so its absence marks a discount.
                     if (item.Adj.Type == AdjustmentType.Fee || item.Adj.Type == AdjustmentType.PercentFee)
                     {
-                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675999));
+                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_FLAG));
                         bytes.Add(0x1);
                         bytes.Add(0x1);
                     }
 
                     if (!string.IsNullOrEmpty(item.Adj.NoteLine1))
                     {
-                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
+                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_TEXT));
                         bytes.AddRange(MessageBuilder.AddLength(item.Adj.NoteLine1.Length));
                         bytes.AddRange(MessageBuilder.DefaultEncoding.GetBytes(Common.Utils.FixTurkishUpperCase(item.Adj.NoteLine1)));
                     }
                     if (!string.IsNullOrEmpty(item.Adj.NoteLine2))
                     {
-                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
+                        bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_TEXT));
                         bytes.AddRange(MessageBuilder.AddLength(item.Adj.NoteLine2.Length));
                         bytes.AddRange(MessageBuilder.DefaultEncoding.GetBytes(Common.Utils.FixTurkishUpperCase(item.Adj.NoteLine2)));
                     }
@@ -220,10 +220,10 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             if (fpuResponse.ErrorCode == 0)
             {
                 GMPMessage gmpMessage = GMPMessage.Parse(fpuResponse.Data);
-                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57203);
+                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_TOTAL);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null)
                     {
                         // The total comes back as a BCD integer with three implied decimals and is
@@ -253,22 +253,22 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             List<byte> bytes = new List<byte>();
             SFResponse r = new SFResponse();
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_57201));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_ITEM));
             Private_Length = bytes.Count;
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675969));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_DEPT_ID));
             bytes.AddRange(MessageBuilder.AddLength(1));
             // The department id fits in one BCD byte. VoidDepartment encodes the same tag in three
             // bytes.
             bytes.AddRange(MessageBuilder.ConvertIntToBCD(deptId, 1));
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675971));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_QUANTITY));
             b = MessageBuilder.ConvertDecimalToBCD(quantity, 3);
             bytes.AddRange(MessageBuilder.AddLength(b.Length));
             bytes.AddRange(b);
 
             amount = TruncateDigitsAfterComma(amount, 2);
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675972));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_AMOUNT));
             b = MessageBuilder.ConvertDecimalToBCD(amount, 3);
             bytes.AddRange(MessageBuilder.AddLength(b.Length));
             bytes.AddRange(b);
@@ -276,7 +276,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             // add name
             if(!string.IsNullOrEmpty(name))
             {
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_TEXT));
                 bytes.AddRange(MessageBuilder.AddLength(name.Length));
                 bytes.AddRange(MessageBuilder.DefaultEncoding.GetBytes(Common.Utils.FixTurkishUpperCase(name)));
             }
@@ -284,7 +284,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             // A weighable value of -1 leaves the tag out.
             if(weighable != -1)
             {
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675999));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_FLAG));
                 bytes.AddRange(MessageBuilder.AddLength(1));
                 bytes.AddRange(MessageBuilder.ConvertIntToBCD(weighable, 1));
             }
@@ -297,10 +297,10 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             if (fpuResponse.ErrorCode == 0)
             {
                 GMPMessage gmpMessage = GMPMessage.Parse(fpuResponse.Data);
-                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57203);
+                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_TOTAL);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null) 
                     {
                         r.Add(SFResponseLabel.PARAM, string.Format("{0:#0.00}", (decimal)MessageBuilder.ConvertBcdToInt(f.Value, 0, f.Length) / 1000));
@@ -324,19 +324,19 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             List<byte> bytes = new List<byte>();
             int Private_Length = 0;
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_57207));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_ADJUSTMENT));
             Private_Length = bytes.Count;
 
             if(adjustmentType == (int)AdjustmentType.PercentDiscount || adjustmentType == (int)AdjustmentType.PercentFee)
             {
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675985));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_PERCENTAGE));
                 bytes.AddRange(MessageBuilder.AddLength(2));
                 bytes.AddRange(MessageBuilder.ConvertIntToBCD(Convert.ToInt32(percentage), 2));
             }
             else
             {
                 amount = TruncateDigitsAfterComma(amount, 2);
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675972));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_AMOUNT));
                 b = MessageBuilder.ConvertDecimalToBCD(amount, 3);
                 bytes.AddRange(MessageBuilder.AddLength(b.Length));
                 bytes.AddRange(b);
@@ -344,14 +344,14 @@ namespace Ixsazo.POS.CompactPrinter.FP300
 
             if(adjustmentType == (int)AdjustmentType.Fee || adjustmentType == (int)AdjustmentType.PercentFee) 
             {
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675999));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_FLAG));
                 bytes.Add(0x1);
                 bytes.Add(0x1);
             }
 
             if(!string.IsNullOrEmpty(description))
             {
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_TEXT));
                 bytes.AddRange(MessageBuilder.AddLength(description.Length));
                 bytes.AddRange(MessageBuilder.DefaultEncoding.GetBytes(Common.Utils.FixTurkishUpperCase(description)));
             }
@@ -366,10 +366,10 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             if (fpuResponse.ErrorCode == 0)
             {
                 GMPMessage gmpMessage = GMPMessage.Parse(fpuResponse.Data);
-                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57203);
+                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_TOTAL);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null)
                     {
                         r.Add(SFResponseLabel.PARAM, string.Format("{0:#0.00}", (decimal)MessageBuilder.ConvertBcdToInt(f.Value, 0, f.Length) / 1000));
@@ -393,10 +393,10 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             if (fpuResponse.ErrorCode == 0)
             {
                 GMPMessage gmpMessage = GMPMessage.Parse(fpuResponse.Data);
-                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57203);
+                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_TOTAL);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null)
                     {
                         r.Add(SFResponseLabel.PARAM, string.Format("{0:#0.00}", (decimal)MessageBuilder.ConvertBcdToInt(f.Value, 0, f.Length) / 1000));
@@ -419,10 +419,10 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             if (fpuResponse.ErrorCode == 0)
             {
                 GMPMessage gmpMessage = GMPMessage.Parse(fpuResponse.Data);
-                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57203);
+                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_TOTAL);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null)
                     {
                         r.Add(SFResponseLabel.PARAM, string.Format("{0:#0.00}", (decimal)MessageBuilder.ConvertBcdToInt(f.Value, 0, f.Length) / 1000));
@@ -441,16 +441,16 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             List<byte> bytes = new List<byte>();
             int Private_Length = 0;
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_57201));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_ITEM));
             Private_Length = bytes.Count;
 
             // Voids by PLU number in three BCD bytes, unlike the department voids, which use a
             // different tag.
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675970));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_PLU_NO));
             bytes.AddRange(MessageBuilder.AddLength(3));
             bytes.AddRange(MessageBuilder.ConvertIntToBCD(PLUNo, 3));
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675971));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_QUANTITY));
             b = MessageBuilder.ConvertDecimalToBCD(quantity, 3);
             bytes.AddRange(MessageBuilder.AddLength(b.Length));
             bytes.AddRange(b);
@@ -471,21 +471,21 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             List<byte> bytes = new List<byte>();
             int Private_Length = 0;
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_57201));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_ITEM));
             Private_Length = bytes.Count;
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675969));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_DEPT_ID));
             bytes.AddRange(MessageBuilder.AddLength(3));
             bytes.AddRange(MessageBuilder.ConvertIntToBCD(deptId, 3));
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675971));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_QUANTITY));
             b = MessageBuilder.ConvertDecimalToBCD(quantity, 3);
             bytes.AddRange(MessageBuilder.AddLength(b.Length));
             bytes.AddRange(b);
 
             if(!string.IsNullOrEmpty(deptName))
             {
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675992));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_TEXT));
                 bytes.AddRange(MessageBuilder.AddLength(deptName.Length));
                 // Unlike the sale path, the void name is sent without the Turkish upper-case fix.
                 // It must match the device's record byte for byte.
@@ -511,10 +511,10 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             List<byte> bytes = new List<byte>();
             int Private_Length = 0;
             
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_57201));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.GROUP_ITEM));
             Private_Length = bytes.Count;
 
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675984));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_LINE_NO));
             bytes.AddRange(MessageBuilder.AddLength(2));
             bytes.AddRange(MessageBuilder.ConvertIntToBCD(lineNr, 2));
 
@@ -536,7 +536,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             if (isQuery)
             {
                 List<byte> bytes = new List<byte>();
-                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14675999));
+                bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_FLAG));
                 bytes.AddRange(MessageBuilder.AddLength(1));
                 bytes.AddRange(MessageBuilder.ConvertIntToBCD(1, 1));
                 fpuResponse = Send(new FPURequest(Command.SUBTOTAL, bytes.ToArray()));
@@ -551,22 +551,22 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             if (fpuResponse.ErrorCode == 0)
             {
                 GMPMessage gmpMessage = GMPMessage.Parse(fpuResponse.Data);
-                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57203);
+                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_TOTAL);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null)
                     {
                         r.Add(SFResponseLabel.PARAM, string.Format("{0:#0.00}", (decimal)MessageBuilder.ConvertBcdToInt(f.Value, 0, f.Length) / 1000));
                     }
                 }
 
-                // If both the 57203 and 57204 groups carry an amount, PARAM is added twice, in the
-                // order 57203 then 57204.
-                ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57204);
+                // If both the total and the remaining groups carry an amount, PARAM is added twice,
+                // the total first.
+                ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_REMAINING);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null)
                     {
                         r.Add(SFResponseLabel.PARAM, string.Format("{0:#0.00}", (decimal)MessageBuilder.ConvertBcdToInt(f.Value, 0, f.Length) / 1000));
@@ -589,7 +589,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
 
             List<byte> bytes = new List<byte>();
             stoppageAmount = TruncateDigitsAfterComma(stoppageAmount, 2);
-            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_14676044));
+            bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_STOPPAGE_AMOUNT));
             byte[] amnt = MessageBuilder.ConvertDecimalToBCD(stoppageAmount, 3);
             bytes.AddRange(MessageBuilder.AddLength(amnt.Length));
             bytes.AddRange(amnt);
@@ -601,20 +601,20 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             if (fpuResponse.ErrorCode == 0)
             {
                 GMPMessage gmpMessage = GMPMessage.Parse(fpuResponse.Data);
-                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57203);
+                GMPGroup ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_TOTAL);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null)
                     {
                         r.Add(SFResponseLabel.PARAM, string.Format("{0:#0.00}", (decimal)MessageBuilder.ConvertBcdToInt(f.Value, 0, f.Length) / 1000));
                     }
                 }
 
-                ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_57204);
+                ecrStatus = gmpMessage.FindGroup((int)Tags.GROUP_REMAINING);
                 if (ecrStatus != null)
                 {
-                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_14675972);
+                    GMPField f = ecrStatus.FindTag((int)Tags.TAG_AMOUNT);
                     if (f != null)
                     {
                         r.Add(SFResponseLabel.PARAM, string.Format("{0:#0.00}", (decimal)MessageBuilder.ConvertBcdToInt(f.Value, 0, f.Length) / 1000));

@@ -5,31 +5,30 @@ using System.Text;
 namespace Ixsazo.GMPCommon
 {
     /// <summary>
-    /// Etiket numaraları: her üyenin değeri adındaki sayıdır. İki baytlık etiketler grup, üç
-    /// baytlıklar alan etiketidir.
+    /// Etiket numaraları: iki baytlık etiketler grup, üç baytlıklar alan etiketidir.
     /// </summary>
     public enum Tags
     {
-        GROUP_57201 = 57201,        // satış kalemi
-        GROUP_57203 = 57203,        // ara toplam / fiş tutarı
-        GROUP_57204 = 57204,        // kalan tutar
-        GROUP_57205 = 57205,        // bilgi satırları (parametreler)
-        GROUP_57207 = 57207,        // indirim / artırım
-        TAG_14675969 = 14675969,    // departman no
-        TAG_14675970 = 14675970,    // PLU no
-        TAG_14675971 = 14675971,    // miktar
-        TAG_14675972 = 14675972,    // tutar
-        TAG_14675984 = 14675984,    // satır no
-        TAG_14675985 = 14675985,    // yüzde
-        TAG_14675992 = 14675992,    // metin
-        TAG_14675999 = 14675999,    // bayrak / durum
-        TAG_14676032 = 14676032,    // mali sicil no
-        TAG_14676034 = 14676034,    // kasiyer no
-        TAG_14676036 = 14676036,    // TCKN / VKN
-        TAG_14676037 = 14676037,    // belge tipi
-        TAG_14676038 = 14676038,    // ödeme tipi
-        TAG_14676039 = 14676039,    // ödeme sırası
-        TAG_14676044 = 14676044     // stopaj tutarı
+        GROUP_ITEM = 57201,             // satış kalemi
+        GROUP_TOTAL = 57203,            // ara toplam / fiş tutarı
+        GROUP_REMAINING = 57204,        // kalan tutar
+        GROUP_INFO = 57205,             // bilgi satırları (parametreler)
+        GROUP_ADJUSTMENT = 57207,       // indirim / artırım
+        TAG_DEPT_ID = 14675969,         // departman no
+        TAG_PLU_NO = 14675970,          // PLU no
+        TAG_QUANTITY = 14675971,        // miktar
+        TAG_AMOUNT = 14675972,          // tutar
+        TAG_LINE_NO = 14675984,         // satır no
+        TAG_PERCENTAGE = 14675985,      // yüzde
+        TAG_TEXT = 14675992,            // metin
+        TAG_FLAG = 14675999,            // bayrak / durum
+        TAG_FISCAL_NO = 14676032,       // mali sicil no
+        TAG_CASHIER_NO = 14676034,      // kasiyer no
+        TAG_TCKN_VKN = 14676036,        // TCKN / VKN
+        TAG_DOCUMENT_TYPE = 14676037,   // belge tipi
+        TAG_PAYMENT_TYPE = 14676038,    // ödeme tipi
+        TAG_PAYMENT_INDEX = 14676039,   // ödeme sırası
+        TAG_STOPPAGE_AMOUNT = 14676044  // stopaj tutarı
     }
 
     public static class MessageBuilder
