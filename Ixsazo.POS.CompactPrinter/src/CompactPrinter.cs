@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Design;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 
 
 using Common = Ixsazo.Common;
 using Ixsazo.ExDevice;
 using Ixsazo.GMPCommon;
 using Ixsazo.POS.HttpCompactPrinter;
-using System.Linq;
-using Newtonsoft.Json;
 
 namespace Ixsazo.POS.CompactPrinter.FP300
 {
@@ -107,9 +102,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                     {
                         bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_PERCENTAGE));
                         bytes.AddRange(MessageBuilder.AddLength(2));
-                        // Convert.ToInt32 rounds a fractional percentage to the nearest whole
-                        // number, with ties going to even. For example, 12.5 becomes 12.
-                        bytes.AddRange(MessageBuilder.ConvertIntToBCD(Convert.ToInt32(item.Adj.Percentage), 2));
+                        bytes.AddRange(MessageBuilder.ConvertIntToBCD(item.Adj.Percentage, 2));
                     }
                     else
                     {
@@ -154,7 +147,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
                     int connectionTimeout = secureComm.ConnTimeout;
                     // The timeout is raised to five minutes (60000 * 5 ms) for the batch send. The
                     // finally block puts the previous value back even if Send throws.
-                    secureComm.ConnTimeout = (int)(60000 * 5);
+                    secureComm.ConnTimeout = 60000 * 5;
                     try
                     {
                         fpuResponse = Send(new FPURequest(Command.RAW_DATA, bytes.ToArray()));
@@ -190,7 +183,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             {
                 // increase connection timeout (in ms) if any json item list is long
                 int connectionTimeout = secureComm.ConnTimeout;
-                secureComm.ConnTimeout = (int)(60000 * 5);
+                secureComm.ConnTimeout = 60000 * 5;
                 try
                 {
                     fpuResponse = Send(new FPURequest(Command.RAW_DATA, bytes.ToArray()));
@@ -331,7 +324,7 @@ namespace Ixsazo.POS.CompactPrinter.FP300
             {
                 bytes.AddRange(MessageBuilder.HexToByteArray((int)Tags.TAG_PERCENTAGE));
                 bytes.AddRange(MessageBuilder.AddLength(2));
-                bytes.AddRange(MessageBuilder.ConvertIntToBCD(Convert.ToInt32(percentage), 2));
+                bytes.AddRange(MessageBuilder.ConvertIntToBCD(percentage, 2));
             }
             else
             {
@@ -436,7 +429,6 @@ namespace Ixsazo.POS.CompactPrinter.FP300
         {
             LogMethodInfo(MethodInfo.GetCurrentMethod(), new List<string>() { PLUNo.ToString(), quantity.ToString() });
 
-            SFResponse r = new SFResponse();
             byte[] b = null;
             List<byte> bytes = new List<byte>();
             int Private_Length = 0;
@@ -506,8 +498,6 @@ namespace Ixsazo.POS.CompactPrinter.FP300
         {
             LogMethodInfo(MethodInfo.GetCurrentMethod(), new List<string>() { lineNr.ToString() });
 
-            SFResponse r = new SFResponse();
-            byte[] b = null;
             List<byte> bytes = new List<byte>();
             int Private_Length = 0;
             
