@@ -5,11 +5,9 @@ using Ixsazo.POS.CompactPrinter.FP300;
 using Ixsazo.ExDevice;
 using Ixsazo.Common;
 using System.Reflection;
-using System.Text.Json;
 using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using System.Threading;
-using Ixsazo.GMPCommon;
 using Ixsazo.POS.HttpCompactPrinter.data;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
@@ -111,10 +109,10 @@ namespace Ixsazo.POS.HttpCompactPrinter
                 // The MAC address sent with each request comes from GetMacAddress.
                 JsonConnector connector = new JsonConnector(url, GetMacAddress());
 
-                (int terminalHttpResponse, string terminalResponse) = connector.SendRecv("getTerminalInfo", terminalRequest);
+                (int terminalHttpResponse, string terminalResponse) = connector.SendRecv(ApiEndpoints.GetTerminalInfo, terminalRequest);
                 // The body is parsed before the status code is checked. A body that is not JSON
                 // throws and ends in the catch block.
-                Ixsazo.POS.HttpCompactPrinter.data.TerminalInfoResponse terminalInfoResponse =  JsonSerializer.Deserialize<Ixsazo.POS.HttpCompactPrinter.data.TerminalInfoResponse>(terminalResponse);
+                TerminalInfoResponse terminalInfoResponse =  JsonSerializer.Deserialize<TerminalInfoResponse>(terminalResponse);
 
                 if (terminalHttpResponse == 200 && terminalInfoResponse.responseCode == "0") 
                 {
@@ -129,15 +127,15 @@ namespace Ixsazo.POS.HttpCompactPrinter
 
                     string initRequest = JsonSerializer.Serialize(initRequestInfo);
 
-                    (int initHttpResponse, string initRecv) = connector.SendRecv("initDocument", initRequest);
+                    (int initHttpResponse, string initRecv) = connector.SendRecv(ApiEndpoints.InitDocument, initRequest);
 
-                    Ixsazo.POS.HttpCompactPrinter.data.InitDocumentResponse initDocumentResponse = JsonSerializer.Deserialize<Ixsazo.POS.HttpCompactPrinter.data.InitDocumentResponse>(initRecv);
+                    InitDocumentResponse initDocumentResponse = JsonSerializer.Deserialize<InitDocumentResponse>(initRecv);
 
                     if (initHttpResponse == 200 && initDocumentResponse.responseCode == "0")
                     {
                         // The saleID returned by initDocument ties the sent document to the sale
                         // just opened.
-                        Ixsazo.POS.HttpCompactPrinter.data.SaleTransaction salesDocument = ConvertToSaleTransaction(jsonDoc, initDocumentResponse.saleID);
+                        SaleTransaction salesDocument = ConvertToSaleTransaction(jsonDoc, initDocumentResponse.saleID);
 
                         SendDocument sendDoc = new SendDocument();
                         sendDoc.serverSerial = initRequestInfo.serverSerial;
@@ -148,9 +146,9 @@ namespace Ixsazo.POS.HttpCompactPrinter
 
                         Thread.Sleep(2000);
 
-                        (int sendHttpResponse, string sendRecv) = connector.SendRecv("sendDocument", bodyStr);
+                        (int sendHttpResponse, string sendRecv) = connector.SendRecv(ApiEndpoints.SendDocument, bodyStr);
 
-                        Ixsazo.POS.HttpCompactPrinter.data.SendDocumentResponse sendDocumentResponse = JsonSerializer.Deserialize<Ixsazo.POS.HttpCompactPrinter.data.SendDocumentResponse>(sendRecv);
+                        SendDocumentResponse sendDocumentResponse = JsonSerializer.Deserialize<SendDocumentResponse>(sendRecv);
 
                         if (sendHttpResponse == 200 && sendDocumentResponse.responseCode == "0")
                             return (true, terminalResponse + "\n" + initRecv);
@@ -176,15 +174,15 @@ namespace Ixsazo.POS.HttpCompactPrinter
         /// <param name="jsonDocument"> POS tarafindan gonderilen JSON dokuman </param>
         /// <param name="saleId"> Belgenin id si, initDocument artik sale Id donduruyor ona gore yazildi</param>
         /// <returns>SaleTransaction tipi donduruyor json parse edilerek</returns>
-        public Ixsazo.POS.HttpCompactPrinter.data.SaleTransaction ConvertToSaleTransaction(JSONDocument jsonDocument, string saleId)
+        public SaleTransaction ConvertToSaleTransaction(JSONDocument jsonDocument, string saleId)
         {
             // Document-level adjustment amounts are negated: an Amount of 5 is sent as -5. A null
             // Adjustments or FiscalItems gives a null list, not an empty one.
-            Ixsazo.POS.HttpCompactPrinter.data.SaleTransaction result = new Ixsazo.POS.HttpCompactPrinter.data.SaleTransaction
+            SaleTransaction result = new SaleTransaction
             {
-                adjustments = jsonDocument.Adjustments?.Select(adj => new Ixsazo.POS.HttpCompactPrinter.data.Adjustments
+                adjustments = jsonDocument.Adjustments?.Select(adj => new Adjustments
                 {
-                    amount = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = -adj.Amount },
+                    amount = new Amount { value = -adj.Amount },
                     isItemAdjustment = adj.Amount != 0,
                     percentage = adj.Percentage,
                     surcharge = false
@@ -192,14 +190,14 @@ namespace Ixsazo.POS.HttpCompactPrinter
                 documentDetail = new DocumentDetail(),
                 shoppingCart = jsonDocument.FiscalItems?.Select(item =>
                 {
-                    List<Ixsazo.POS.HttpCompactPrinter.data.Adjustments> itemAdjustments = new List<Ixsazo.POS.HttpCompactPrinter.data.Adjustments>();
+                    List<Adjustments> itemAdjustments = new List<Adjustments>();
                     if (item.Adj != null)
                     {
                         // The item adjustment amount is sent with its sign as given, unlike
                         // document-level adjustments.
-                        itemAdjustments.Add(new Ixsazo.POS.HttpCompactPrinter.data.Adjustments
+                        itemAdjustments.Add(new Adjustments
                         {
-                            amount = new Ixsazo.POS.HttpCompactPrinter.data.Amount
+                            amount = new Amount
                             {
                                 value = item.Adj.Amount
                             },
@@ -210,22 +208,22 @@ namespace Ixsazo.POS.HttpCompactPrinter
                     // Every item is sent as a DEPARTMENT item with VAT id 2 at rate 0.
                     // afterAdjAmount is the price scaled by 1000, so 12.50 becomes 12500; quantity is
                     // scaled the same way and saleAmount is the scaled line total.
-                    return new Ixsazo.POS.HttpCompactPrinter.data.CartItem
+                    return new CartItem
                     {
                         adjustments = itemAdjustments,
-                        afterAdjAmount = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = item.Price * 1000 },
+                        afterAdjAmount = new Amount { value = item.Price * 1000 },
                         cancelled = item.isVoided,
                         correctable = true,
                         description = item.Name,
                         id = item.Id,
-                        quantity = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = item.Quantity * 1000 },
-                        saleAmount = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = item.Price * item.Quantity * 1000 },
+                        quantity = new Amount { value = item.Quantity * 1000 },
+                        saleAmount = new Amount { value = item.Price * item.Quantity * 1000 },
                         stoppageRate = 2,
-                        taxAccommodation = new Ixsazo.POS.HttpCompactPrinter.data.TaxAccommodation { id = 0, rate = 0, taxType = "VAT" },
+                        taxAccommodation = new TaxAccommodation { id = 0, rate = 0, taxType = "VAT" },
                         type = "DEPARTMENT",
-                        unitPrice = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = item.Price },
+                        unitPrice = new Amount { value = item.Price },
                         unitType = "AD",
-                        vatData = new Ixsazo.POS.HttpCompactPrinter.data.VatData { id = 2, rate = 0, taxType = "VAT" },
+                        vatData = new VatData { id = 2, rate = 0, taxType = "VAT" },
                         vatWithholdingCode = 0,
                         vatWithholdingRate = 2,
                         weighable = false
@@ -237,7 +235,7 @@ namespace Ixsazo.POS.HttpCompactPrinter
                 isCancelled = false,
                 isLastItemRemovable = true,
                 isWaybill = false,
-                medicalExaminationAmount = new Ixsazo.POS.HttpCompactPrinter.data.Amount { value = 0.00M },
+                medicalExaminationAmount = new Amount { value = 0.00M },
                 monetaryUnit = "TRY",
                 salesID = saleId
             };

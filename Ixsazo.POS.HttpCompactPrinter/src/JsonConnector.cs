@@ -59,7 +59,6 @@ namespace Ixsazo.POS.HttpCompactPrinter
                     myReq.Headers.Add("Authorization", "Basic " + encType);
                 }
 
-                var log = myReq.Headers.ToString();
                 using (StreamWriter streamWriter = new StreamWriter(myReq.GetRequestStream()))
                 {
                     streamWriter.Write(content);
