@@ -180,7 +180,7 @@ namespace InposBridge
                 {
                     // Cihaz meşgul — kasada işlem sürüyor
                     // Çalışan işlemin durumunu EcrState ile kontrol et
-                    System.Threading.Thread.Sleep(300);
+                    Thread.Sleep(300);
                     InposEcrState chkEcrState;
                     var chkErr = InposExt.EcrState(500, out chkEcrState);
                     if (chkErr == InposExtError.OK)
@@ -233,7 +233,7 @@ namespace InposBridge
                         Log("[" + sw.ElapsedMilliseconds + "ms] " + stateStr + "... " + (elapsedSec / 3) + "s");
                     }
 
-                    System.Threading.Thread.Sleep(300);
+                    Thread.Sleep(300);
                     salesAmount = new InposEcrSaleTotals();
                     err = InposExt.SaleState(500, out saleState, ref salesAmount, ref _lastReceipt);
                     if (err != InposExtError.OK) cihazMesgul = true;
@@ -309,7 +309,7 @@ namespace InposBridge
         private bool CompareTotals(ref InposEcrSaleTotalsExt first, ref InposEcrSaleTotalsExt second, ref InposSaleReceipt r)
         {
             // ExtTest de ReceiptData ile güncel second alıyor!
-            System.Threading.Thread.Sleep(200);
+            Thread.Sleep(200);
             var err = InposExt.ReceiptData(TIMEOUT, ref r, ref second);
 
             while (err == InposExtError.COMMUNICATION_ERROR_EVENT_NOT_FIRED)
@@ -332,7 +332,7 @@ namespace InposBridge
             while (first == second)
             {
                 if (emptyRetry > 10) break;
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
                 err = InposExt.ReceiptData(TIMEOUT, ref r, ref second);
                 emptyRetry++;
                 if (first != second) break;

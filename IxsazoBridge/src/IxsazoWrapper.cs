@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using Ixsazo.Common;
 using Ixsazo.POS.CompactPrinter.FP300;
+using Ixsazo.POS.HttpCompactPrinter;
 using Newtonsoft.Json;
 
 namespace IxsazoBridge
@@ -121,7 +122,7 @@ namespace IxsazoBridge
             {
                 string logDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 _printer.LogDirectory = logDir;
-                _printer.LogerLevel = 3;
+                _printer.LogerLevel = (int)LogLevel.DEBUG;
             }
             catch { }
 
@@ -319,7 +320,7 @@ namespace IxsazoBridge
                     // Only adjustment types 2 and 3 reduce the expected total, by their absolute
                     // amount. Other types do not change it. Example: price 10, qty 3, type 2,
                     // amount 5 gives a net of 25.
-                    if (fi.Adj != null && (fi.Adj.Type == 2 || fi.Adj.Type == 3)) itemNet -= fi.Adj.Amount;
+                    if (fi.Adj != null && (fi.Adj.Type == (int)AdjustmentType.Discount || fi.Adj.Type == (int)AdjustmentType.PercentDiscount)) itemNet -= fi.Adj.Amount;
                     itemTotal += itemNet;
 
                     Log($"  Kalem {i+1}: {name} Fiyat={price} Adet={qty} Dept={fi.DeptId}{(weighable==1?" [TARTILI]":"")}");
@@ -340,7 +341,7 @@ namespace IxsazoBridge
                         doc.Adjustments.Add(adj);
                         // Receipt-level adjustments are applied to the running item total by the
                         // same type rule as item adjustments.
-                        if (a.type == 2 || a.type == 3) itemTotal -= adj.Amount;
+                        if (a.type == (int)AdjustmentType.Discount || a.type == (int)AdjustmentType.PercentDiscount) itemTotal -= adj.Amount;
                     }
                 }
 
@@ -374,7 +375,7 @@ namespace IxsazoBridge
                     bool isFixed = false;
                     for (int i = 0; i < doc.Payments.Count; i++)
                     {
-                        if (doc.Payments[i].Type == 0)
+                        if (doc.Payments[i].Type == (int)PaymentType.CASH)
                         {
                             // The whole shortfall goes to the first cash payment (type 0).
                             // Example: items 100, payments 90 cash plus 5 card gives cash 95, so
@@ -395,7 +396,7 @@ namespace IxsazoBridge
                     Log($"  Düzeltilmiş ödeme: {payTotal}");
                 }
 
-                string json = Newtonsoft.Json.JsonConvert.SerializeObject(doc, Newtonsoft.Json.Formatting.Indented);
+                string json = JsonConvert.SerializeObject(doc, Formatting.Indented);
                 Log($"[{sw.ElapsedMilliseconds}ms] JSON: {(json.Length > 500 ? json.Substring(0, 500) + "..." : json)}");
 
                 // ═══ E-Arşiv kontrolü — 5.000 TL üstü ═══

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Ixsazo.POS.HttpCompactPrinter;
 
 namespace IxsazoBridge
 {
@@ -198,7 +199,7 @@ namespace IxsazoBridge
             decimal dp = this.discountPercent != 0 ? this.discountPercent : (this.indirimOran != 0 ? this.indirimOran : this.indirim_oran);
             // With only a percentage, the amount is computed from line total, e.g. 2 x 50 at 10
             // percent gives 10. Type 3 is used whenever a percentage is set, 2 otherwise.
-            if (d > 0 || dp > 0) return new SaleAdjustment { type = dp > 0 ? 3 : 2, amount = d > 0 ? d : (GetQuantity() * GetPrice() * dp / 100), percentage = dp };
+            if (d > 0 || dp > 0) return new SaleAdjustment { type = dp > 0 ? (int)AdjustmentType.PercentDiscount : (int)AdjustmentType.Discount, amount = d > 0 ? d : (GetQuantity() * GetPrice() * dp / 100), percentage = dp };
             return null;
         }
     }
@@ -235,11 +236,11 @@ namespace IxsazoBridge
                 // Matching ignores case and surrounding spaces; lower-casing is culture-invariant,
                 // so a capital I stays i under Turkish culture.
                 t = t.ToLowerInvariant().Trim();
-                if (t == "nakit" || t == "cash" || t == "nakitv2") return 0;
-                if (t == "kredi" || t == "kredi_karti" || t == "credit" || t == "eft") return 1;
-                if (t == "cek" || t == "check") return 2;
-                if (t == "doviz" || t == "currency") return 3;
-                if (t == "yemek_karti" || t == "foodcard") return 5;
+                if (t == "nakit" || t == "cash" || t == "nakitv2") return (int)PaymentType.CASH;
+                if (t == "kredi" || t == "kredi_karti" || t == "credit" || t == "eft") return (int)PaymentType.CREDIT;
+                if (t == "cek" || t == "check") return (int)PaymentType.CHECK;
+                if (t == "doviz" || t == "currency") return (int)PaymentType.FCURRENCY;
+                if (t == "yemek_karti" || t == "foodcard") return (int)PaymentType.FOOD;
             }
             return 0;
         }
